@@ -8,7 +8,6 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using AgentStorage;
-using jFm3noKONwkafbASPPO;
 using System.Threading;
 
 namespace SelbeRia

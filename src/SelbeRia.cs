@@ -2,7 +2,6 @@ using AgentStorage;
 using System;
 using System.Threading;
 using System.ServiceProcess;
-using jFm3noKONwkafbASPPO;
 
 namespace SelbeRia
 {

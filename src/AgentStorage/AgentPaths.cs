@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using jFm3noKONwkafbASPPO;
 
 namespace AgentStorage
 {

@@ -10,6 +10,7 @@ using System.Xml.XPath;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using AgentStorage;
+using JsonTools;
 using ProcessActions;
 
 namespace SelbeRia.Collections

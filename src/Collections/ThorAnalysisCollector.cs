@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using AgentStorage;
+using JsonTools;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ProcessActions;
