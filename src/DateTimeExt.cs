@@ -11,10 +11,9 @@ namespace SelbeRia
     {
 
         /// <summary>
-        /// Every millisecond value here counts from 1971-01-01 UTC, not 1970, so values from other
-        /// Unix-time sources are one year apart.
+        /// Every millisecond value here counts from the Unix epoch, 1970-01-01 UTC.
         /// </summary>
-        private static DateTime _Epoch = new DateTime(1971, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+        private static DateTime _Epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
         /// <summary>
         /// 將時間轉為 GMT 的 Unix Time
         /// </summary>
@@ -34,11 +33,11 @@ namespace SelbeRia
         }
         /// <summary>
         /// 將來源為 Unix Time GMT 的  Long 轉為 Local Time DateTime
-        /// <para>由於來源已是 GMT (以 1971-01-01 為起始)，故此處不用再次從 GMT 轉為 LocalTime</para>
+        /// <para>由於來源已是 GMT (以 1970-01-01 為起始)，故此處不用再次從 GMT 轉為 LocalTime</para>
         /// </summary>
         public static DateTime FromUnixUTCToLocal(this long value)
         {
-            var ori = new DateTime(1971, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            var ori = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             // No offset is added here because AddMilliseconds on a UTC DateTime stays in UTC and
             // ToLocalTime does the conversion once.
             return ori.AddMilliseconds(value).ToLocalTime();
@@ -48,7 +47,7 @@ namespace SelbeRia
         /// </summary>
         public static DateTime FromUnixUTCToUTC(this long value)
         {
-            var ori = new DateTime(1971, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            var ori = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             return ori.AddMilliseconds(value);
         }
         /// <returns>

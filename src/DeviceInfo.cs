@@ -61,9 +61,6 @@ namespace SelbeRia
                     }
                 }
                 jObject.Add("ports", jArray);
-                // Clearing after adding is taken to leave the "ports" entry intact, as the added
-                // array is a separate copy.
-                jArray.Clear();
                 jArray = null;
                 AVLog.Log(LogSource.DeviceInfoCollector, "Yielding return string: " + jObject.ToString(Newtonsoft.Json.Formatting.None), logToFile: true);
             }

@@ -91,7 +91,7 @@ namespace SelbeRia
 				UnicastIPAddressInformation unicastIPAddressInformation = unicastIPAddressInformationCollection?.Where((UnicastIPAddressInformation xx) => xx != null && xx.Address != null && xx.Address.AddressFamily == AddressFamily.InterNetwork)?.FirstOrDefault();
 				// With no IPv4 address on that adapter the fallback literal is stored instead of
 				// null.
-				deviceInfoData.IP = unicastIPAddressInformation?.Address?.ToString() ?? "127.0.0.11";
+				deviceInfoData.IP = unicastIPAddressInformation?.Address?.ToString() ?? "127.0.0.1";
 				deviceInfoData.MACList = GetMacAdress();
 				// MACList may be empty when every lookup fails, giving an empty MACAddress rather
 				// than null.
@@ -99,7 +99,7 @@ namespace SelbeRia
 				object obj = (from xx in new ManagementObjectSearcher("SELECT Caption FROM Win32_OperatingSystem").Get().Cast<ManagementObject>()
 					select xx.GetPropertyValue("Caption")).FirstOrDefault();
 				deviceInfoData.OS = obj?.ToString() ?? ".NET";
-				string text = "explorer";
+				string text = "explorer.exe";
 				string text2 = null;
 				// The process name is concatenated into the WQL string, so it must not contain a
 				// double quote.
@@ -179,9 +179,7 @@ namespace SelbeRia
 						List<string> prefixes = new List<string> { "Teredo", "vEthernet", "VMware", "Software", "VPN", "Virtual", "Loopback" };
 						foreach (ManagementBaseObject item in managementObjectCollection)
 						{
-							// The query selects Description, not Caption, so reading Caption can
-							// throw and end the whole scan in the catch.
-							string text = item["Caption"]?.ToString();
+							string text = item["PNPDeviceID"]?.ToString();
 							string text2 = item["MACAddress"]?.ToString();
 							string text3 = item["Manufacturer"]?.ToString();
 							if (!string.IsNullOrEmpty(text2))
@@ -202,7 +200,7 @@ namespace SelbeRia
 						prefixes.Clear();
 						prefixes = null;
 					}
-					// PNPDeviceID holds the caption read above; a null value throws here.
+					// A null PNPDeviceID throws here.
 					List<MacInfo> list3 = list.Where((MacInfo x) => x.PNPDeviceID.ToLower().StartsWith("pci")).ToList();
 					List<MacInfo> list4 = list.Where((MacInfo x) => x.Manufacturer != null && !x.Manufacturer.ToLower().Contains("microsoft")).ToList();
 					List<MacInfo> list5 = ((list3.Count > 0) ? list3 : list4);

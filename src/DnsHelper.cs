@@ -24,8 +24,8 @@ namespace SelbeRia
         /// </summary>
         public static void Backup()
         {
-            // Any failure, including a missing "network" key or invalid JSON, ends the whole
-            // backup silently with nothing logged.
+            // Any failure, such as invalid JSON, ends the whole backup silently with nothing
+            // logged.
             try
             {
                 List<NetworkInterface> networkInterfaces = GetNetworkInterfaces();
@@ -50,8 +50,11 @@ namespace SelbeRia
                     // builds the same key.
                     string ethid = networkInterface.Id.Replace("}", "").Replace("{", "").Replace("-", "").ToLower();
                     // This index throws when jo is null, and that exception ends the backup.
+                    if (jo["network"] == null)
+                    {
+                        jo["network"] = new JObject();
+                    }
                     JObject up = (JObject)jo["network"];
-                    // Without a "network" object in the file, no adapter is saved.
                     if (up != null)
                     {
                         JArray ydns = (JArray)up[ethid];

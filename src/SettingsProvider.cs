@@ -44,14 +44,14 @@ namespace SelbeRia
 				sett = JObject.Parse(Crypto.Decrypt(File.ReadAllText(CONFIG_PATH)));
 				string text = Path.Combine(AgentPaths.GetRootPath(), "agent_params");
 				// The address is saved to agent_params only when that file is missing and the
-				// configured address is not a valid URL.
-				if (!File.Exists(text) && !StringChecks.StringChecker.IsValidURL(sett["defenseURL"]?.ToString()))
+				// configured address is a valid URL.
+				if (!File.Exists(text) && StringChecks.StringChecker.IsValidURL(sett["defenseURL"]?.ToString()))
 				{
 					File.WriteAllText(text, sett["defenseURL"]?.ToString());
 				}
-				// A valid configured URL is replaced by the file contents whenever agent_params
-				// exists.
-				if (StringChecks.StringChecker.IsValidURL(sett["defenseURL"]?.ToString()) && File.Exists(text))
+				// A configured URL that is not valid is replaced by the file contents when
+				// agent_params exists.
+				if (!StringChecks.StringChecker.IsValidURL(sett["defenseURL"]?.ToString()) && File.Exists(text))
 				{
 					sett["defenseURL"] = File.ReadAllText(text);
 				}

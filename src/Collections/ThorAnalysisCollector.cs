@@ -133,7 +133,7 @@ namespace SelbeRia.Collections
                                         continue;
                                     }
 
-                                    string signatureType = componentData["ComponentUpdateData"]?["signatureType"]?.ToString();
+                                    string signatureType = componentData["signatureType"]?.ToString();
                                     string deviceGuid = SettingsProvider.GetInstance().GetSetting("DeviceGuid");
 
                                     string action = signatureType == "Any" ? "CustomAction" : "DownloadAction";
@@ -196,6 +196,7 @@ namespace SelbeRia.Collections
                                         }
 
                                         // Extract Update
+                                        Directory.CreateDirectory(Path.Combine(AgentPaths.GetTempPath(), "Collector"));
                                         string updateZipFilePath = this.DownloadComponentUsingServerUrl(serverUrl, Path.Combine(AgentPaths.GetTempPath(), "Collector"), action, updateFile);
                                         if (StringChecks.StringChecker.IsBlank(updateZipFilePath))
                                         {
