@@ -18,10 +18,10 @@ namespace SelbeRia.Tests
         [Fact]
         public void ServiceTakesUnregisteredPathAndAnswersPauseContinueAndStop()
         {
-            string folder = TestFolder.Create();
+            string folder = Agent.NewFolder();
             foreach (string file in new[] { "SelbeRia.exe", "Newtonsoft.Json.dll", "Windows.StandIn.dll" })
             {
-                File.Copy(Path.Combine(TestFolder.BinPath, file), Path.Combine(folder, file));
+                File.Copy(Path.Combine(Agent.BinPath, file), Path.Combine(folder, file));
             }
             File.WriteAllText(Path.Combine(folder, "Defaults.dat"), Crypto.Encrypt("{ \"defenseURL\": \"http://127.0.0.1:1/api\" }"));
 
