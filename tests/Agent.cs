@@ -191,6 +191,7 @@ namespace SelbeRia.Tests
             {
                 _server.Kill();
             }
+            Directory.Delete(Path.GetDirectoryName(Root), true);
         }
     }
 }

@@ -213,7 +213,7 @@ namespace SelbeRia.Tests
         [Fact]
         public void GenericArtifactsCollectorReportsTheFilesAndValuesAskedFor()
         {
-            string file = Path.Combine(Agent.NewFolder(), "artifact.txt");
+            string file = Path.Combine(_agent.Root, "artifact.txt");
             File.WriteAllText(file, "artifact");
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\SelbeRiaTests"))
             {

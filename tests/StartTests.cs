@@ -60,6 +60,7 @@ namespace SelbeRia.Tests
                     {
                         host.Kill();
                     }
+                    Directory.Delete(folder, true);
                 }
             }
         }
