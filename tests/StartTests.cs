@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using SelbeRia;
 using Xunit;
 
@@ -33,7 +32,7 @@ namespace SelbeRia.Tests
             {
                 host.OutputDataReceived += (sender, e) => { lock (lines) { if (e.Data != null) lines.Add(e.Data); } };
                 host.BeginOutputReadLine();
-                Func<string, int, bool> seen = (text, count) => WaitFor(() => { lock (lines) { return lines.Count(l => l.Contains(text)) >= count; } });
+                Func<string, int, bool> seen = (text, count) => Agent.WaitFor(() => { lock (lines) { return lines.Count(l => l.Contains(text)) >= count; } }, 15);
                 try
                 {
                     Assert.True(seen("Scheduler is stopping..", 1), "the unregistered path stops the scheduler");
@@ -68,15 +67,6 @@ namespace SelbeRia.Tests
         private static void Signal(Process process, string signal)
         {
             Process.Start("kill", $"-{signal} {process.Id}").WaitForExit();
-        }
-
-        private static bool WaitFor(Func<bool> condition)
-        {
-            for (int i = 0; i < 150 && !condition(); i++)
-            {
-                Thread.Sleep(100);
-            }
-            return condition();
         }
     }
 }
