@@ -136,8 +136,7 @@ namespace System.Management
             for (int i = 0; i < instances.Count; i++)
             {
                 JObject instance = (JObject)instances[i];
-                JToken compared = match.Groups["property"].Success ? instance.GetValue(match.Groups["property"].Value, StringComparison.OrdinalIgnoreCase) : null;
-                if (match.Groups["property"].Success && !string.Equals(compared?.ToString(), value, StringComparison.OrdinalIgnoreCase))
+                if (match.Groups["property"].Success && !string.Equals(instance.GetValue(match.Groups["property"].Value, StringComparison.OrdinalIgnoreCase)?.ToString(), value, StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
                 }
