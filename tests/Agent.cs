@@ -54,7 +54,8 @@ namespace SelbeRia.Tests
         public Agent()
         {
             string folder = NewFolder();
-            Root = Path.Combine(folder, "agent");
+            // The agent's folder name holds a space, as an install path may.
+            Root = Path.Combine(folder, "agent folder");
             ServerFolder = Path.Combine(folder, "server");
             Directory.CreateDirectory(Root);
             AgentPaths.SetRootPath(Root);

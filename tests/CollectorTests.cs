@@ -49,20 +49,21 @@ namespace SelbeRia.Tests
             Assert.Contains("no event logs", File.ReadAllText(InRoot(LogDefine.EVENTERR)));
             Assert.False(File.Exists(InRoot(LogDefine.EVENTCOLLECT)));
 
-            // A CollectType that is not a list ends the pass before the later policies.
+            // A CollectType that is not a list skips that policy; the later policies still run.
             string good = "{ \"CollectPolicyID\": \"good\", \"CollectData\": { \"CollectType\": [ \"System\" ] } }";
             _agent.Respond(Json.EVENT_API, "[ { \"CollectPolicyID\": \"bad\", \"CollectData\": { \"CollectType\": \"System\" } }, " + good + " ]");
             Assert.True(Agent.Finishes(Scheduler.CollectionType.EventLog, () => new EventLogCollector().ThreadCollection(), 0));
-            Assert.False(File.Exists(InRoot(LogDefine.EVENTCOLLECT)));
+            Assert.Equal(new JArray("System"), JObject.Parse(File.ReadAllText(InRoot(LogDefine.EVENTCOLLECT)))["logs"]);
+            File.Delete(InRoot(LogDefine.EVENTCOLLECT));
 
             // An answer that is not JSON, and a server that is down: no policy, and the
-            // collection does not report finished.
+            // collection still reports finished, so the Scheduler runs it again.
             _agent.Respond(Json.EVENT_API, "<html>busy</html>");
-            Assert.False(Agent.Finishes(Scheduler.CollectionType.EventLog, () => new EventLogCollector().ThreadCollection(), 0));
+            Assert.True(Agent.Finishes(Scheduler.CollectionType.EventLog, () => new EventLogCollector().ThreadCollection(), 0));
             JObject settings = _agent.Settings();
             settings[Json.WebApiUrl] = "http://127.0.0.1:1/eventlog";
             _agent.UseSettings(settings);
-            Assert.False(Agent.Finishes(Scheduler.CollectionType.EventLog, () => new EventLogCollector().ThreadCollection(), 0));
+            Assert.True(Agent.Finishes(Scheduler.CollectionType.EventLog, () => new EventLogCollector().ThreadCollection(), 0));
             Assert.False(File.Exists(InRoot(LogDefine.EVENTCOLLECT)));
         }
 
@@ -144,12 +145,13 @@ namespace SelbeRia.Tests
             Assert.True(expired("EveryWeek", "00:00:00-23:59:59"));
             Assert.False(expired("EveryWeek", DateTime.Now.Hour < 12 ? "13:00:00-14:00:00" : "01:00:00-02:00:00"));
             Assert.False(expired("EveryWeek", "01:00-02:00"));
+            Assert.True(expired("EveryWeek", DateTime.Now.AddMinutes(-1).ToString("HH:mm:ss") + "-" + DateTime.Now.AddMinutes(-2).ToString("HH:mm:ss")));
         }
 
         [Fact]
         public void SysmonCollectorTakesItsDisabledPath()
         {
-            Assert.False(Agent.Finishes(Scheduler.CollectionType.SysmonLog, () => new SysmonLogCollector().ThreadCollection(), 0));
+            Assert.True(Agent.Finishes(Scheduler.CollectionType.SysmonLog, () => new SysmonLogCollector().ThreadCollection(), 0));
             Assert.False(File.Exists(Path.Combine(_agent.ServerFolder, "requests.log")));
         }
     }

@@ -70,7 +70,7 @@ namespace SelbeRia.Tests
             };
             foreach (object[] collection in collections)
             {
-                Assert.False(Agent.Finishes((Scheduler.CollectionType)collection[0], () => Agent.Call(collection[1], (string)collection[2]), 0), collection[1].GetType().Name);
+                Assert.True(Agent.Finishes((Scheduler.CollectionType)collection[0], () => Agent.Call(collection[1], (string)collection[2]), 0), collection[1].GetType().Name);
             }
             Assert.False(File.Exists(Path.Combine(_agent.ServerFolder, "requests.log")));
         }

@@ -34,6 +34,7 @@ namespace SelbeRia.Autoruns
                 if (String.IsNullOrEmpty(deviceGuid))
                 {
                     AVLog.Log(LogSource.AutorunsCollector, "Device GUID Empty", false);
+                    Scheduler.Instance.CollectionFinished(Scheduler.CollectionType.Autoruns);
                     return;
                 }
 

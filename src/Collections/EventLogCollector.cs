@@ -67,9 +67,8 @@ namespace SelbeRia.Collections
         /// </summary>
         public void ThreadCollection()
         {
-            // Runs on the collector thread. Both early returns below leave the method before the
-            // Scheduler call at the end; every other path, including the outer catch, reaches that
-            // call.
+            // Runs on the collector thread. Both early returns below tell the Scheduler first;
+            // every other path, including the outer catch, reaches the call at the end.
             AVLog.Log(LogSource.EventLogCollector, "Collect start", false);
             try
             {
@@ -80,6 +79,7 @@ namespace SelbeRia.Collections
                 if (String.IsNullOrEmpty(deviceGuid))
                 {
                     AVLog.Log(LogSource.EventLogCollector, "Device GUID Empty", false);
+                    Scheduler.Instance.CollectionFinished(Scheduler.CollectionType.EventLog);
                     return;
                 }
 
@@ -88,6 +88,7 @@ namespace SelbeRia.Collections
                 if (jArray == null || jArray.Count == 0)
                 {
                     AVLog.Log(LogSource.EventLogCollector, "Collect JArray Null or Count 0", false);
+                    Scheduler.Instance.CollectionFinished(Scheduler.CollectionType.EventLog);
                     return;
                 }
                 AVLog.Log(LogSource.EventLogCollector, $"Collect Item Count {jArray.Count}", false);
@@ -105,9 +106,8 @@ namespace SelbeRia.Collections
                 // process.
                 foreach (JToken item in jArray)
                 {
-                    // This catch takes only EventLogNotFoundException. Any other exception,
-                    // including the invalid CollectType throw below, leaves the loop for the outer
-                    // catch, and the remaining policies are not run in this pass.
+                    // Any exception, including the invalid CollectType throw below, ends only this
+                    // policy; the remaining policies still run in this pass.
                     try
                     {
                         // 수집 정책 하나씩 검사
@@ -172,7 +172,7 @@ namespace SelbeRia.Collections
 
                                     // 프로세스 실행
                                     ProcessStartInfo psi = new ProcessStartInfo(eventExprogramPath);
-                                    psi.Arguments = $"--config {eventExprogramOption}";
+                                    psi.Arguments = $"--config \"{eventExprogramOption}\"";
                                     psi.UseShellExecute = false;
                                     psi.CreateNoWindow = true;
 
@@ -216,6 +216,12 @@ namespace SelbeRia.Collections
                         AVLog.Log(LogSource.EventLogCollector, eventNotFoundExc.Message ?? "", false);
                         AVLog.Log(LogSource.EventLogCollector, eventNotFoundExc.StackTrace ?? "", false);
                     }
+                    catch (Exception policyExc)
+                    {
+                        AVLog.Log(LogSource.EventLogCollector, "EventLogCollector _ Collect _ Policy Exception", false);
+                        AVLog.Log(LogSource.EventLogCollector, policyExc.Message ?? "", false);
+                        AVLog.Log(LogSource.EventLogCollector, policyExc.StackTrace ?? "", false);
+                    }
                 }
                 // Drops the policy list before the scheduler is told the collection is done.
                 jArray?.Clear();
@@ -231,8 +237,7 @@ namespace SelbeRia.Collections
 
             }
 
-            // Reached after a normal pass and after the outer catch, but not after the two early
-            // returns above.
+            // Reached after a normal pass and after the outer catch.
             Scheduler.Instance.CollectionFinished(Scheduler.CollectionType.EventLog);
             AVLog.Log(LogSource.EventLogCollector, "Collect End", false);
         }
@@ -363,7 +368,7 @@ namespace SelbeRia.Collections
                 else
                 {
                     result = 1;
-                    AVLog.Log(LogSource.EventLogCollector, String.Format("Send Count {0}", logEntries.Count - 1), false);
+                    AVLog.Log(LogSource.EventLogCollector, String.Format("Send Count {0}", jArray.Count), false);
                 }
 
                 resultItems = null;
@@ -397,10 +402,9 @@ namespace SelbeRia.Collections
             // Returns the start time for the query under keyItem. It uses the SendTime stored in
             // CollectLogFile when present, and a value built from the current time otherwise. Read
             // or parse errors are logged, and that fallback is returned.
-            string timeDateEmpty = "2000-01-01T00:00:00.000Z";
             string timeFile;
-            var subTime = DateTime.Now.AddMilliseconds((-1 * this.CollectMaxHour));
-            timeFile = timeDateEmpty + DateTimeExt.ToJSONTime(subTime.ToUniversalTime()) + "Z";
+            var subTime = DateTime.Now.AddHours((-1 * this.CollectMaxHour));
+            timeFile = DateTimeExt.ToJSONTime(subTime.ToUniversalTime());
 
             try
             {
@@ -416,7 +420,7 @@ namespace SelbeRia.Collections
                         var readTime = logJToken["SendTime"];
                         if (readTime != null)
                         {
-                            timeFile = timeDateEmpty + DateTimeExt.ToJSONTime(((DateTime)readTime).ToUniversalTime()) + "Z";
+                            timeFile = DateTimeExt.ToJSONTime(((DateTime)readTime).ToUniversalTime());
                         }
                     }
 
@@ -529,7 +533,7 @@ namespace SelbeRia.Collections
                         // right after the opening quote.
                         if (item.Key == Json.PROCNAME)
                         {
-                            resultString += (prefix != null) ? "." + prefix + "" : "";
+                            resultString += !string.IsNullOrEmpty(prefix) ? "." + prefix + "" : "";
                         }
                     }
 

@@ -55,6 +55,7 @@ namespace SelbeRia.Collections
                 if (String.IsNullOrEmpty(deviceguid))
                 {
                     AVLog.Log(LogSource.FileAnalysisCollector, "Aborting, no device guid", false);
+                    Scheduler.Instance.CollectionFinished(Scheduler.CollectionType.FileAnalysis);
                     return;
                 }
 
@@ -90,6 +91,7 @@ namespace SelbeRia.Collections
                 if ((outputJson == null) || (outputJson.Count == 0))
                 {
                     AVLog.Log(LogSource.FileAnalysisCollector, "Unable to get file process collect data from cloud", false);
+                    Scheduler.Instance.CollectionFinished(Scheduler.CollectionType.FileAnalysis);
                     return;
                 }
                 else
@@ -268,8 +270,8 @@ namespace SelbeRia.Collections
                 AVLog.Log(LogSource.FileAnalysisCollector, e.StackTrace ?? "", false);
             }
 
-            // This runs on every exit path except the early returns at the top. Those return
-            // before it, so a missing device GUID or an empty cloud reply never reports finished.
+            // This runs on every exit path except the early returns at the top, which make the
+            // same call before they return.
             Scheduler.Instance.CollectionFinished(Scheduler.CollectionType.FileAnalysis);
 
             AVLog.Log(LogSource.FileAnalysisCollector, "FileAnalysisCollector.Collect exited", false);

@@ -36,6 +36,7 @@ namespace SelbeRia.Collections
                 if (String.IsNullOrEmpty(deviceGuid))
                 {
                     AVLog.Log(LogSource.GenericArtifactsCollector, "Device GUID Empty", false);
+                    Scheduler.Instance.CollectionFinished(Scheduler.CollectionType.GenericArtifacts);
                     return;
                 }
 

@@ -29,6 +29,7 @@ namespace SelbeRia.Collections
                 if (String.IsNullOrEmpty(deviceGuid))
                 {
                     AVLog.Log(LogSource.InDepthAnalysis, "Device GUID Empty", false);
+                    Scheduler.Instance.CollectionFinished(Scheduler.CollectionType.InDepth);
                     return;
                 }
 

@@ -32,6 +32,7 @@ namespace SelbeRia.Collections
                 if (String.IsNullOrEmpty(deviceGuid))
                 {
                     AVLog.Log(LogSource.MacroInfoCollector, "Device GUID Empty", false);
+                    Scheduler.Instance.CollectionFinished(Scheduler.CollectionType.Macro);
                     return;
                 }
 

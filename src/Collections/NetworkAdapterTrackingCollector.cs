@@ -31,6 +31,7 @@ namespace SelbeRia.Collections
                 if (String.IsNullOrEmpty(deviceGuid))
                 {
                     AVLog.Log(LogSource.NetworkAdapterTrackingCollector, "Device GUID Empty", false);
+                    Scheduler.Instance.CollectionFinished(Scheduler.CollectionType.NetworkAdapter);
                     return;
                 }
 

@@ -101,6 +101,7 @@ namespace SelbeRia.Collections
                         Uninstall(installedExeName, workFolder);
                     }
 
+                    Scheduler.Instance.CollectionFinished(Scheduler.CollectionType.SysmonLog);
                     return;
                 }
 
@@ -110,6 +111,7 @@ namespace SelbeRia.Collections
                 if (string.IsNullOrEmpty(deviceGuid))
                 {
                     AVLog.Log(LogSource.SysmonLogCollector, StringTable.Get(unchecked(-690193828 + 1462924934) ^ 772722572), false);
+                    Scheduler.Instance.CollectionFinished(Scheduler.CollectionType.SysmonLog);
                     return;
                 }
 
@@ -119,6 +121,7 @@ namespace SelbeRia.Collections
                 if (configurations == null || configurations.Count == 0)
                 {
                     AVLog.Log(LogSource.SysmonLogCollector, StringTable.Get(unchecked(1104229673 + 491350251) ^ 1595595166), false);
+                    Scheduler.Instance.CollectionFinished(Scheduler.CollectionType.SysmonLog);
                     return;
                 }
 
@@ -144,12 +147,15 @@ namespace SelbeRia.Collections
                                 string savedVersion = ReadSavedVersion(name);
                                 AVLog.Log(LogSource.SysmonLogCollector, StringTable.Get(511004883 << 6 ^ -1655421842) + name + StringTable.Get(unchecked(-1836662190 - 144302825) ^ -1980995669) + (savedVersion ?? StringTable.Get(~-2054451545 ^ 2054437732)) + StringTable.Get(-534607720 ^ -534607430), true);
                                 // A service found on the machine overrides the install path for
-                                // this item. Because these are fields, the override also carries
-                                // into later items of the same pass.
+                                // this item only; an item that finds none uses the install path.
                                 serviceExePath = FindServiceExecutable(configuration[StringTable.Get(unchecked(-759404689 + -1685287900) ^ 1850231679)]?.ToString());
                                 if (!StringChecker.IsNullOrEmpty(serviceExePath))
                                 {
                                     exeFilePath = serviceExePath;
+                                }
+                                else
+                                {
+                                    exeFilePath = Path.Combine(installFolder, exeName);
                                 }
 
                                 // Must run after serviceExePath is set, since that value picks
@@ -220,7 +226,7 @@ namespace SelbeRia.Collections
                             }
                         }
                     }
-                    catch (EventLogNotFoundException ex)
+                    catch (Exception ex)
                     {
                         AVLog.Log(LogSource.SysmonLogCollector, StringTable.Get(-2146934484 ^ -2146903414), false);
                         AVLog.Log(LogSource.SysmonLogCollector, ex.Message ?? "", false);
@@ -237,8 +243,7 @@ namespace SelbeRia.Collections
                 AVLog.Log(LogSource.SysmonLogCollector, ex.StackTrace ?? "", false);
             }
 
-            // The early returns above leave the method before this call, so the scheduler is told
-            // only when the pass reaches this point.
+            // The early returns above make this same call before they leave.
             Scheduler.Instance.CollectionFinished(Scheduler.CollectionType.SysmonLog);
             AVLog.Log(LogSource.SysmonLogCollector, StringTable.Get(unchecked(-(302616796)) ^ -302591158), false);
         }

@@ -47,6 +47,7 @@ namespace SelbeRia.Collections
                 if (string.IsNullOrEmpty(agentGuid))
                 {
                     AVLog.Log(LogSource.ThorAnalysisCollector, "agentGuid not found", false);
+                    Scheduler.Instance.CollectionFinished(Scheduler.CollectionType.Thor);
                     return;
                 }
                 AVLog.Log(LogSource.ThorAnalysisCollector, "Calling Get Server Components", true);
@@ -73,6 +74,7 @@ namespace SelbeRia.Collections
                 if (serverComponentsArray == null || serverComponentsArray.Count == 0)
                 {
                     AVLog.Log(LogSource.ThorAnalysisCollector, "Server Componenets is empty", false);
+                    Scheduler.Instance.CollectionFinished(Scheduler.CollectionType.Thor);
                     return;
                 }
                 AVLog.Log(LogSource.ThorAnalysisCollector, string.Format("{0} Server Components Received.", serverComponentsArray.Count), false);
@@ -217,7 +219,13 @@ namespace SelbeRia.Collections
                                             ZipFile.ExtractToDirectory(updateZipFilePath, thorUpdateDir);
                                             AVLog.Log(LogSource.ThorAnalysisCollector, "Extraction of DB Zip successfull to " + thorUpdateDir + ".", false);
                                         }
-                                        catch { }
+                                        catch (Exception ex)
+                                        {
+                                            AVLog.Log(LogSource.ThorAnalysisCollector, "Extraction of DB Zip to " + thorUpdateDir + " failed.", false);
+                                            AVLog.Log(LogSource.ThorAnalysisCollector, ex.Message ?? "", false);
+                                            AVLog.Log(LogSource.ThorAnalysisCollector, ex.StackTrace ?? "", false);
+                                            continue;
+                                        }
 
                                         try
                                         {
@@ -427,7 +435,7 @@ namespace SelbeRia.Collections
                                 DateTime startTime = DateTime.ParseExact(timeFrameArray[0], "HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
                                 DateTime endTime = DateTime.ParseExact(timeFrameArray[1], "HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
 
-                                isExpired = DateTime.Now >= startTime && DateTime.Now <= endTime;
+                                isExpired = startTime <= endTime ? DateTime.Now >= startTime && DateTime.Now <= endTime : DateTime.Now >= startTime || DateTime.Now <= endTime;
                             }
                             else
                             {
