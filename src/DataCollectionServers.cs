@@ -39,9 +39,9 @@ namespace SelbeRia
                     CurrentServer = string.IsNullOrEmpty(CurrentServer) ? SettingsProvider.GetInstance().GetSetting(Constants.Settings.Appserver_URL) : CurrentServer;
 
                     global::Logger.Log2("\nAvailableServers:" + string.Join(",", AvailableServers) + "\n", false);
-                    // CurrentServer holds the completed URL, so if that no longer equals its raw
-                    // list entry the index is -1 and the search restarts from the default server.
-                    int currentServerIndex = AvailableServers.FindIndex((a) => a == CurrentServer);
+                    // CurrentServer holds the completed URL, so entries are completed before they
+                    // are compared with it.
+                    int currentServerIndex = AvailableServers.FindIndex((a) => !string.IsNullOrEmpty(a) && AddAppServerURLs(a) == CurrentServer);
                     // An index of -1 (current server not in the list) or the last index wraps the
                     // search back to the start, so the default server at position 0 comes next.
                     if (currentServerIndex == -1 || currentServerIndex == AvailableServers.Count - 1)
@@ -50,13 +50,13 @@ namespace SelbeRia
                     }
                     global::Logger.Log2("\nCurrentserverindex:" + AvailableServers.ElementAt(currentServerIndex) + "\n", false);
 
-                    // The scan starts at the current index and skips entries equal to
-                    // CurrentServer, so with [A,B,C] and current B the result is C; with current C
-                    // it wraps to A. If no other non-empty entry exists, CurrentServer stays
-                    // unchanged.
+                    // The scan starts at the current index and skips entries whose completed URL
+                    // equals CurrentServer, so with [A,B,C] and current B the result is C; with
+                    // current C it wraps to A. If no other non-empty entry exists, CurrentServer
+                    // stays unchanged.
                     for (int i = currentServerIndex; i < AvailableServers.Count; i++)
                     {
-                        if (!CurrentServer.Equals(AvailableServers[i]) && !string.IsNullOrEmpty(AvailableServers[i]))
+                        if (!string.IsNullOrEmpty(AvailableServers[i]) && !CurrentServer.Equals(AddAppServerURLs(AvailableServers[i])))
                         {
                             CurrentServer = AvailableServers[i];
                             CurrentServer = AddAppServerURLs(CurrentServer);
@@ -99,7 +99,7 @@ namespace SelbeRia
                 ///Simplest way to check if the given URL is complete with the all application specific path
                 if (!url.StartsWith(Constants.URLVALUES.HTTP))
                 {
-                    url = localProdurl[0] + Constants.Symbols.URL_DELIMITER + url;
+                    url = localProdurl[0] + Constants.Symbols.URL_DELIMITER + Constants.Symbols.URL_DELIMITER + url;
                 }
 
                 // Appends the default server's two path segments only when the first one is not

@@ -110,9 +110,9 @@ namespace SelbeRia
 					// GetOwner fills the array in place: element 0 is the user name, element 1 the
 					// domain.
 					item.InvokeMethod("GetOwner", array);
-					// Only the first matching process is used; with none running, UserName stays
-					// null and ThreadCollection stops.
-					text2 = array[0].ToString();
+					// Only the first matching process is used; with none running, or no owner
+					// read, UserName stays null and ThreadCollection stops.
+					text2 = array[0]?.ToString();
 					break;
 				}
 				deviceInfoData.UserName = text2;
@@ -188,10 +188,9 @@ namespace SelbeRia
 								macInfo.MACAddress = text2;
 								macInfo.PNPDeviceID = text;
 								macInfo.Manufacturer = text3;
-								// The prefixes are matched against the MAC string itself, not the
-								// adapter name; MAC values never start with these words, so in
-								// practice this only removes duplicate MACs.
-								if (!list.Any((MacInfo x) => x.MACAddress == macInfo.MACAddress || prefixes.Any((string ex) => macInfo.MACAddress.StartsWith(ex))))
+								// Duplicate MACs, and adapters whose description starts with one of
+								// the prefixes, are left out.
+								if (!list.Any((MacInfo x) => x.MACAddress == macInfo.MACAddress) && !prefixes.Any((string ex) => (item["Description"]?.ToString() ?? "").StartsWith(ex)))
 								{
 									list.Add(macInfo);
 								}
@@ -200,8 +199,7 @@ namespace SelbeRia
 						prefixes.Clear();
 						prefixes = null;
 					}
-					// A null PNPDeviceID throws here.
-					List<MacInfo> list3 = list.Where((MacInfo x) => x.PNPDeviceID.ToLower().StartsWith("pci")).ToList();
+					List<MacInfo> list3 = list.Where((MacInfo x) => x.PNPDeviceID != null && x.PNPDeviceID.ToLower().StartsWith("pci")).ToList();
 					List<MacInfo> list4 = list.Where((MacInfo x) => x.Manufacturer != null && !x.Manufacturer.ToLower().Contains("microsoft")).ToList();
 					List<MacInfo> list5 = ((list3.Count > 0) ? list3 : list4);
 					foreach (MacInfo item2 in list5)

@@ -137,7 +137,12 @@ namespace SelbeRia
                                 // Each follow-up WMI call is followed by a pause; RestoreDNS uses
                                 // 100 ms instead of 1000 ms here.
                                 Thread.Sleep(1000);
-                                mo.InvokeMethod("EnableDHCP", null);
+                                // DHCP is renewed only on an adapter that already uses it; a
+                                // static address stays as it is.
+                                if (true.Equals(mo["DHCPEnabled"]))
+                                {
+                                    mo.InvokeMethod("EnableDHCP", null);
+                                }
                                 Thread.Sleep(1000);
                                 // reason is prefixed directly, with no separator before "Change
                                 // DNS:".
@@ -207,9 +212,8 @@ namespace SelbeRia
                     string ethid = networkInterface.Id.Replace("}", "").Replace("{", "").Replace("-", "").ToLower();
                     if (jo != null)
                     {
-                        // A missing "network" key makes jo["network"] null, so this check throws
-                        // instead of skipping.
-                        if (jo["network"].Type == JTokenType.Null)
+                        // A missing or null "network" key leaves nothing to restore.
+                        if (jo["network"] == null || jo["network"].Type == JTokenType.Null)
                         {
                             continue;
                         }
@@ -244,7 +248,10 @@ namespace SelbeRia
                                 {
                                     mo.InvokeMethod("SetDynamicDNSRegistration", null);
                                     Thread.Sleep(100);
-                                    mo.InvokeMethod("EnableDHCP", null);
+                                    if (true.Equals(mo["DHCPEnabled"]))
+                                    {
+                                        mo.InvokeMethod("EnableDHCP", null);
+                                    }
                                     Thread.Sleep(100);
                                     Logger.Log2("Restore DNS:" + networkInterface.Id + "=" +
                                                            String.Join(",", ls), false);

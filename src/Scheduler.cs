@@ -729,8 +729,11 @@ namespace SelbeRia
                     }
 
                     RegistryKey uninstallSubKeyHandle = registryHive.OpenSubKey(path, true);
-                    // If the uninstall key cannot be opened, OpenSubKey returns null and this call
-                    // throws. The catch then skips the remaining view.
+                    // A view without the uninstall key is skipped.
+                    if (uninstallSubKeyHandle == null)
+                    {
+                        continue;
+                    }
                     string[] subKeyNames = uninstallSubKeyHandle.GetSubKeyNames();
                     RegistryKey softwareKeyHandle = null;
                     foreach (string subKeyName in subKeyNames)
@@ -858,6 +861,10 @@ namespace SelbeRia
                         registryHive = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
                     }
                     RegistryKey uninstallSubKeyHandle = registryHive.OpenSubKey(path, true);
+                    if (uninstallSubKeyHandle == null)
+                    {
+                        continue;
+                    }
                     string[] subKeyNames = uninstallSubKeyHandle.GetSubKeyNames();
                     RegistryKey softwareKeyHandle = null;
                     foreach (string subKeyName in subKeyNames)

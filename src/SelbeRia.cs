@@ -25,7 +25,7 @@ namespace SelbeRia
         protected override void OnStart(string[] args)
         {
             base.OnStart(args);
-            // A start failure is logged but not rethrown, so the service still reports running
+            // A start failure is logged and rethrown, so the service does not report running
             // without a scheduler.
             try
             {
@@ -37,6 +37,7 @@ namespace SelbeRia
                 Logger.WriteEvent($@"LocalAppData", $@"EEE_EagLe_EEE.log", false);
                 Logger.Log2(ex.Message, false);
                 Logger.Log2(ex.StackTrace, false);
+                throw;
             }
         }
 

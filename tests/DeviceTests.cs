@@ -65,6 +65,10 @@ namespace SelbeRia.Tests
 
                 JObject copy = JObject.Parse(Crypto.Decrypt(File.ReadAllText(Path.Combine(_agent.Root, "Recent_DeviceInfo.txt"))));
                 Assert.Equal(_agent.Posted("deviceInfo").Last()["moduleData"], copy["moduleData"]);
+
+                // An adapter without a PNPDeviceID is still reported by its manufacturer.
+                Agent.EditWmi(repository => ((JObject)repository["root\\cimv2"]["Win32_NetworkAdapter"][0]).Remove("PNPDeviceID"));
+                Assert.Equal(new JArray("00:1a:2b:3c:4d:5e"), new DeviceInfoCollector().CollectData().MACList);
             }
             finally
             {
@@ -108,7 +112,12 @@ namespace SelbeRia.Tests
         public void DnsHelperBacksUpSetsAndRestoresTheAdaptersDns()
         {
             string adapter = AdapterId();
-            Agent.EditWmi(repository => repository["root\\cimv2"]["Win32_NetworkAdapterConfiguration"][0]["SettingID"] = adapter);
+            // A static address: DNS changes leave DHCP off.
+            Agent.EditWmi(repository =>
+            {
+                repository["root\\cimv2"]["Win32_NetworkAdapterConfiguration"][0]["SettingID"] = adapter;
+                repository["root\\cimv2"]["Win32_NetworkAdapterConfiguration"][0]["DHCPEnabled"] = false;
+            });
             string[] current = NetworkInterface.GetAllNetworkInterfaces().Single(a => a.Id == adapter).GetIPProperties().DnsAddresses
                 .Where(x => x.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(x)).Select(x => x.ToString()).ToArray();
             string backupPath = Path.Combine(_agent.Root, "DNS.json");
@@ -119,6 +128,7 @@ namespace SelbeRia.Tests
 
             DNSHelper.SetDNS(new[] { "9.9.9.9", "149.112.112.112" }, "test: ");
             Assert.Equal(new JArray("9.9.9.9", "149.112.112.112"), RepositoryDns());
+            Assert.False((bool)JObject.Parse(File.ReadAllText(Agent.WmiPath))["root\\cimv2"]["Win32_NetworkAdapterConfiguration"][0]["DHCPEnabled"]);
 
             // A backup that differs from what the adapter reports is set back on it.
             File.WriteAllText(backupPath, new JObject { { "network", new JObject { { key, new JArray("192.0.2.53") } } } }.ToString());

@@ -14,6 +14,7 @@ namespace SelbeRia.Tests
             Assert.Equal(-1, VersionHelper.CompareVersions("1.9", "1.10"));
             Assert.Equal(-1, VersionHelper.CompareVersions("1.2", "1.2.0.1"));
             Assert.Equal(0, VersionHelper.CompareVersions("1.x", "1.5"));
+            Assert.Equal(-1, VersionHelper.CompareVersions("1.2-beta", "1.5"));
             Assert.True(VersionHelper.IsOK("2.0", "1.9.9"));
             Assert.False(VersionHelper.IsOK("1.9.9", "2.0"));
         }

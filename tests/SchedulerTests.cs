@@ -77,7 +77,7 @@ namespace SelbeRia.Tests
         {
             JObject settings = _agent.Settings();
             settings["Appserver_URL"] = "http://main:80/app/service";
-            settings["DatacollectionServers"] = "http://second:80/app/service,,http://third:80";
+            settings["DatacollectionServers"] = "second:80,,http://third:80,http://fourth:80/app/service";
             _agent.UseSettings(settings);
             DataCollectionServers.CurrentServer = "";
 
@@ -85,6 +85,8 @@ namespace SelbeRia.Tests
             Assert.Equal("http://second:80/app/service", DataCollectionServers.CurrentServer);
             DataCollectionServers.ChangeCurrentServer();
             Assert.Equal("http://third:80/app/service", DataCollectionServers.CurrentServer);
+            DataCollectionServers.ChangeCurrentServer();
+            Assert.Equal("http://fourth:80/app/service", DataCollectionServers.CurrentServer);
             DataCollectionServers.ChangeCurrentServer();
             Assert.Equal("http://main:80/app/service", DataCollectionServers.CurrentServer);
 

@@ -19,7 +19,7 @@ namespace SelbeRia.Helpers
 
             // The first argument passes when it is equal to or newer than the second; for example,
             // "10.2" against "10.1.5" gives 1, so the check returns true.
-            return CompareVersions(version, build) >= 0;
+            return version != null && CompareVersions(version, build) >= 0;
         }
 
         /// <summary>
@@ -51,15 +51,15 @@ namespace SelbeRia.Helpers
                     int firstval;
                     int secondval;
 
-                    // If a part is not numeric, the loop stops and keeps the result decided so
-                    // far, which is 0 when no earlier part differed. So "1.x" against "1.5"
-                    // compares as equal, and IsOK returns true.
-                    if (!Int32.TryParse(first[i], out firstval))
+                    // A part compares by its leading digits, so "2-beta" counts as 2. A part with
+                    // no leading digits stops the loop and keeps the result decided so far, which
+                    // is 0 when no earlier part differed. So "1.x" against "1.5" compares as equal.
+                    if (!Int32.TryParse(new string(first[i].TakeWhile(char.IsDigit).ToArray()), out firstval))
                     {
                         break;
                     }
 
-                    if (!Int32.TryParse(second[i], out secondval))
+                    if (!Int32.TryParse(new string(second[i].TakeWhile(char.IsDigit).ToArray()), out secondval))
                     {
                         break;
                     }

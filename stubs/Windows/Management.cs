@@ -9,7 +9,8 @@
 //
 // Methods: Win32_Process GetOwner answers from the instance's "GetOwner": { "User", "Domain" };
 // Win32_NetworkAdapterConfiguration SetDNSServerSearchOrder stores the list as the instance's
-// DNSServerSearchOrder in the repository, SetDynamicDNSRegistration and EnableDHCP return 0;
+// DNSServerSearchOrder in the repository, EnableDHCP sets its DHCPEnabled to true there, and
+// SetDynamicDNSRegistration returns 0;
 // StdRegProv in root\default does its registry methods on Microsoft.Win32.Registry.
 using System.Collections;
 using System.Collections.Generic;
@@ -315,8 +316,12 @@ namespace System.Management
                     Repository.Instances(repository, _namespacePath, _className)[_index]["DNSServerSearchOrder"] = new JArray((string[])inParameters["DNSServerSearchOrder"]);
                     Repository.Save(repository);
                     break;
-                case "SetDynamicDNSRegistration":
                 case "EnableDHCP":
+                    JObject dhcpRepository = Repository.Load();
+                    Repository.Instances(dhcpRepository, _namespacePath, _className)[_index]["DHCPEnabled"] = true;
+                    Repository.Save(dhcpRepository);
+                    break;
+                case "SetDynamicDNSRegistration":
                     break;
                 default:
                     throw new NotSupportedException("The stand-in has no method " + _className + "." + methodName);
