@@ -37,9 +37,9 @@ namespace SelbeRia.Tests
                 && a.GetIPProperties().GatewayAddresses.Any(g => g.Address.AddressFamily == AddressFamily.InterNetwork)).Id;
         }
 
-        public static JToken RepositoryDns()
+        public static JToken RepositoryAdapter()
         {
-            return JObject.Parse(File.ReadAllText(Agent.WmiPath))["root\\cimv2"]["Win32_NetworkAdapterConfiguration"][0]["DNSServerSearchOrder"];
+            return JObject.Parse(File.ReadAllText(Agent.WmiPath))["root\\cimv2"]["Win32_NetworkAdapterConfiguration"][0];
         }
 
         [Fact]
@@ -115,8 +115,9 @@ namespace SelbeRia.Tests
             // A static address: DNS changes leave DHCP off.
             Agent.EditWmi(repository =>
             {
-                repository["root\\cimv2"]["Win32_NetworkAdapterConfiguration"][0]["SettingID"] = adapter;
-                repository["root\\cimv2"]["Win32_NetworkAdapterConfiguration"][0]["DHCPEnabled"] = false;
+                JToken configuration = repository["root\\cimv2"]["Win32_NetworkAdapterConfiguration"][0];
+                configuration["SettingID"] = adapter;
+                configuration["DHCPEnabled"] = false;
             });
             string[] current = NetworkInterface.GetAllNetworkInterfaces().Single(a => a.Id == adapter).GetIPProperties().DnsAddresses
                 .Where(x => x.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(x)).Select(x => x.ToString()).ToArray();
@@ -127,13 +128,13 @@ namespace SelbeRia.Tests
             Assert.Equal(new JArray(current), JObject.Parse(File.ReadAllText(backupPath))["network"][key]);
 
             DNSHelper.SetDNS(new[] { "9.9.9.9", "149.112.112.112" }, "test: ");
-            Assert.Equal(new JArray("9.9.9.9", "149.112.112.112"), RepositoryDns());
-            Assert.False((bool)JObject.Parse(File.ReadAllText(Agent.WmiPath))["root\\cimv2"]["Win32_NetworkAdapterConfiguration"][0]["DHCPEnabled"]);
+            Assert.Equal(new JArray("9.9.9.9", "149.112.112.112"), RepositoryAdapter()["DNSServerSearchOrder"]);
+            Assert.False((bool)RepositoryAdapter()["DHCPEnabled"]);
 
             // A backup that differs from what the adapter reports is set back on it.
             File.WriteAllText(backupPath, new JObject { { "network", new JObject { { key, new JArray("192.0.2.53") } } } }.ToString());
             DNSHelper.RestoreDNS();
-            Assert.Equal(new JArray("192.0.2.53"), RepositoryDns());
+            Assert.Equal(new JArray("192.0.2.53"), RepositoryAdapter()["DNSServerSearchOrder"]);
         }
 
         [Fact]

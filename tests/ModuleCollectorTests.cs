@@ -261,7 +261,7 @@ namespace SelbeRia.Tests
                 Assert.True(Agent.Finishes(Scheduler.CollectionType.RemediationJob, () => new RemediationJobs().Collect()));
                 JArray jobs = (JArray)_agent.Reported("remediationResult")["jobs"];
                 Assert.Equal(new[] { "done", "done", "unknown action" }, jobs.Select(j => (string)j["outcome"]));
-                Assert.Equal(new JArray("127.0.0.1"), DeviceTests.RepositoryDns());
+                Assert.Equal(new JArray("127.0.0.1"), DeviceTests.RepositoryAdapter()["DNSServerSearchOrder"]);
                 Assert.True(File.Exists(Path.Combine(_agent.Root, "DNS.json")));
                 Assert.True(target.WaitForExit(5000));
             }
