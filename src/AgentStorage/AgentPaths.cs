@@ -11,9 +11,9 @@ namespace AgentStorage
     {
         #region FilePath
         private static string _appDir;
-        private static string _appdataDir;
-        private static string _logDir;
-        private static string _reasondataDir;
+        private static string _backupDir;
+        private static string _settingsDir;
+        private static string _tempDir;
         public static string GetRootPath()
         {
             return _appDir;
@@ -22,33 +22,29 @@ namespace AgentStorage
         {
             _appDir = value;
         }
-        /// <summary>
-        /// The names don't match the fields: GetBackupPath reads _appdataDir, GetSettingsPath reads
-        /// _logDir, and GetTempPath reads _reasondataDir.
-        /// </summary>
         public static string GetBackupPath()
         {
-            return _appdataDir;
+            return _backupDir;
         }
         public static void SetBackupPath(string value)
         {
-            _appdataDir = value;
+            _backupDir = value;
         }
         public static string GetSettingsPath()
         {
-            return _logDir;
+            return _settingsDir;
         }
         public static void SetSettingsPath(string value)
         {
-            _logDir = value;
+            _settingsDir = value;
         }
         public static string GetTempPath()
         {
-            return _reasondataDir;
+            return _tempDir;
         }
         public static void SetTempPath(string value)
         {
-            _reasondataDir = value;
+            _tempDir = value;
         }
         public static void ClearTempFiles()
         {
