@@ -43,7 +43,7 @@ namespace SelbeRia
                 jObject.Add("hostname", data?.Hostname ?? "Unknown");
                 jObject.Add("ip", data?.IP ?? "0.0.0.0");
                 // No fallback here: a null MAC list is written as a JSON null value.
-                jObject.Add("maclist", (JToken)data?.MACList);
+                jObject.Add("maclist", data?.MACList);
                 jObject.Add("mac", data?.MACAddress ?? "00:00:00:00:00:00");
                 jObject.Add("os", data?.OS ?? "Unknown");
                 jObject.Add("username", data?.UserName ?? "Unknown");
@@ -80,21 +80,21 @@ namespace SelbeRia
             try
             {
                 string path = System.IO.Path.Combine(AgentPaths.GetRootPath(), "dordeto_company.txt");
-                string text = null;
+                string content = null;
                 try
                 {
                     // A missing or unreadable file is swallowed here and treated like an empty
                     // one.
-                    text = System.IO.File.ReadAllText(path);
+                    content = System.IO.File.ReadAllText(path);
                 }
                 catch
                 {
                 }
-                if (!string.IsNullOrWhiteSpace(text))
+                if (!string.IsNullOrWhiteSpace(content))
                 {
                     // Lower-cased so the same organisation name always reports identically, e.g. "
                     // Acme " becomes "acme".
-                    result = text.Trim().ToLower();
+                    result = content.Trim().ToLower();
                 }
                 else
                 {

@@ -96,27 +96,27 @@ namespace SelbeRia
 				// MACList may be empty when every lookup fails, giving an empty MACAddress rather
 				// than null.
 				deviceInfoData.MACAddress = ((deviceInfoData.MACList.Count > 0) ? deviceInfoData.MACList[0].ToString() : "");
-				object obj = (from xx in new ManagementObjectSearcher("SELECT Caption FROM Win32_OperatingSystem").Get().Cast<ManagementObject>()
+				object caption = (from xx in new ManagementObjectSearcher("SELECT Caption FROM Win32_OperatingSystem").Get().Cast<ManagementObject>()
 					select xx.GetPropertyValue("Caption")).FirstOrDefault();
-				deviceInfoData.OS = obj?.ToString() ?? ".NET";
-				string text = "explorer.exe";
-				string text2 = null;
+				deviceInfoData.OS = caption?.ToString() ?? ".NET";
+				string processName = "explorer.exe";
+				string userName = null;
 				// The process name is concatenated into the WQL string, so it must not contain a
 				// double quote.
-				ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher(new ObjectQuery("Select * from Win32_Process Where Name = \"" + text + "\""));
+				ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher(new ObjectQuery("Select * from Win32_Process Where Name = \"" + processName + "\""));
 				foreach (ManagementObject item in managementObjectSearcher.Get())
 				{
-					string[] array = new string[2];
+					string[] owner = new string[2];
 					// GetOwner fills the array in place: element 0 is the user name, element 1 the
 					// domain.
-					item.InvokeMethod("GetOwner", array);
+					item.InvokeMethod("GetOwner", owner);
 					// Only the first matching process is used; with none running, or no owner
 					// read, UserName stays null and ThreadCollection stops.
-					text2 = array[0]?.ToString();
+					userName = owner[0]?.ToString();
 					break;
 				}
-				deviceInfoData.UserName = text2;
-				List<int> list = new List<int>();
+				deviceInfoData.UserName = userName;
+				List<int> ports = new List<int>();
 				IPGlobalProperties iPGlobalProperties = IPGlobalProperties.GetIPGlobalProperties();
 				iPGlobalProperties.GetActiveTcpConnections();
 				IPEndPoint[] activeUdpListeners = iPGlobalProperties.GetActiveUdpListeners();
@@ -124,20 +124,19 @@ namespace SelbeRia
 				{
 					// Ports above 16000 are dropped and duplicates across TCP and UDP appear once,
 					// e.g. TCP 135 and UDP 135 give a single 135.
-					if (activeTcpListener.Port <= 16000 && !list.Contains(activeTcpListener.Port))
+					if (activeTcpListener.Port <= 16000 && !ports.Contains(activeTcpListener.Port))
 					{
-						list.Add(activeTcpListener.Port);
+						ports.Add(activeTcpListener.Port);
 					}
 				}
-				IPEndPoint[] array2 = activeUdpListeners;
-				foreach (IPEndPoint iPEndPoint in array2)
+				foreach (IPEndPoint activeUdpListener in activeUdpListeners)
 				{
-					if (iPEndPoint.Port <= 16000 && !list.Contains(iPEndPoint.Port))
+					if (activeUdpListener.Port <= 16000 && !ports.Contains(activeUdpListener.Port))
 					{
-						list.Add(iPEndPoint.Port);
+						ports.Add(activeUdpListener.Port);
 					}
 				}
-				deviceInfoData.Ports = list;
+				deviceInfoData.Ports = ports;
 				// A network failure here throws into the catch below, losing only ExternalIp and
 				// leaving every field set above.
 				deviceInfoData.ExternalIp = APIClient.DownloadString("http://api2.ipify.org");
@@ -164,7 +163,7 @@ namespace SelbeRia
 			JArray jArray = new JArray();
 			try
 			{
-				List<MacInfo> list = new List<MacInfo>();
+				List<MacInfo> adapters = new List<MacInfo>();
 				ManagementScope managementScope = null;
 				ConnectionOptions connectionOptions = new ConnectionOptions();
 				connectionOptions.Impersonation = ImpersonationLevel.Impersonate;
@@ -179,62 +178,62 @@ namespace SelbeRia
 						List<string> prefixes = new List<string> { "Teredo", "vEthernet", "VMware", "Software", "VPN", "Virtual", "Loopback" };
 						foreach (ManagementBaseObject item in managementObjectCollection)
 						{
-							string text = item["PNPDeviceID"]?.ToString();
-							string text2 = item["MACAddress"]?.ToString();
-							string text3 = item["Manufacturer"]?.ToString();
-							if (!string.IsNullOrEmpty(text2))
+							string pnpDeviceId = item["PNPDeviceID"]?.ToString();
+							string macAddress = item["MACAddress"]?.ToString();
+							string manufacturer = item["Manufacturer"]?.ToString();
+							if (!string.IsNullOrEmpty(macAddress))
 							{
 								MacInfo macInfo = new MacInfo();
-								macInfo.MACAddress = text2;
-								macInfo.PNPDeviceID = text;
-								macInfo.Manufacturer = text3;
+								macInfo.MACAddress = macAddress;
+								macInfo.PNPDeviceID = pnpDeviceId;
+								macInfo.Manufacturer = manufacturer;
 								// Duplicate MACs, and adapters whose description starts with one of
 								// the prefixes, are left out.
-								if (!list.Any((MacInfo x) => x.MACAddress == macInfo.MACAddress) && !prefixes.Any((string ex) => (item["Description"]?.ToString() ?? "").StartsWith(ex)))
+								if (!adapters.Any((MacInfo x) => x.MACAddress == macInfo.MACAddress) && !prefixes.Any((string ex) => (item["Description"]?.ToString() ?? "").StartsWith(ex)))
 								{
-									list.Add(macInfo);
+									adapters.Add(macInfo);
 								}
 							}
 						}
 						prefixes.Clear();
 						prefixes = null;
 					}
-					List<MacInfo> list3 = list.Where((MacInfo x) => x.PNPDeviceID != null && x.PNPDeviceID.ToLower().StartsWith("pci")).ToList();
-					List<MacInfo> list4 = list.Where((MacInfo x) => x.Manufacturer != null && !x.Manufacturer.ToLower().Contains("microsoft")).ToList();
-					List<MacInfo> list5 = ((list3.Count > 0) ? list3 : list4);
-					foreach (MacInfo item2 in list5)
+					List<MacInfo> pciAdapters = adapters.Where((MacInfo x) => x.PNPDeviceID != null && x.PNPDeviceID.ToLower().StartsWith("pci")).ToList();
+					List<MacInfo> nonMicrosoftAdapters = adapters.Where((MacInfo x) => x.Manufacturer != null && !x.Manufacturer.ToLower().Contains("microsoft")).ToList();
+					List<MacInfo> selectedAdapters = ((pciAdapters.Count > 0) ? pciAdapters : nonMicrosoftAdapters);
+					foreach (MacInfo adapter in selectedAdapters)
 					{
-						jArray.Add(item2.MACAddress.ToLower());
+						jArray.Add(adapter.MACAddress.ToLower());
 					}
-					if (list5.Count == 0)
+					if (selectedAdapters.Count == 0)
 					{
 						ObjectQuery query = new ObjectQuery("SELECT Description, MACAddress FROM Win32_NetworkAdapter WHERE PhysicalAdapter=True");
 						using (ManagementObjectSearcher fallbackSearcher = new ManagementObjectSearcher(managementScope, query))
-						using (ManagementObjectCollection managementObjectCollection2 = fallbackSearcher.Get())
+						using (ManagementObjectCollection fallbackCollection = fallbackSearcher.Get())
 						{
-							foreach (ManagementBaseObject item3 in managementObjectCollection2)
+							foreach (ManagementBaseObject fallbackItem in fallbackCollection)
 							{
-								string text4 = item3["MACAddress"]?.ToString();
-								if (!string.IsNullOrEmpty(text4))
+								string fallbackMac = fallbackItem["MACAddress"]?.ToString();
+								if (!string.IsNullOrEmpty(fallbackMac))
 								{
 									// The fallback adds MACs unchanged in case and without
 									// removing duplicates, unlike the main path.
-									jArray.Add(text4);
+									jArray.Add(fallbackMac);
 								}
 							}
 						}
 						query = null;
 					}
-					list5.Clear();
-					list5 = null;
-					list4.Clear();
-					list4 = null;
-					list3.Clear();
-					list3 = null;
+					selectedAdapters.Clear();
+					selectedAdapters = null;
+					nonMicrosoftAdapters.Clear();
+					nonMicrosoftAdapters = null;
+					pciAdapters.Clear();
+					pciAdapters = null;
 				}
 				managementScope = null;
-				list.Clear();
-				list = null;
+				adapters.Clear();
+				adapters = null;
 				AVLog.Log(LogSource.DeviceInfoCollector, "GetMacAdress Ended", true);
 			}
 			catch (Exception ex)
@@ -288,12 +287,12 @@ namespace SelbeRia
 					{ "module", "deviceInfo" },
 					{ "moduleData", data }
 				};
-				string text = Path.Combine(AgentPaths.GetRootPath(), "Recent_DeviceInfo.txt");
+				string path = Path.Combine(AgentPaths.GetRootPath(), "Recent_DeviceInfo.txt");
 				// Overwrites the previous copy; the content is encrypted with the same Crypto used
 				// for settings.
-				File.WriteAllText(text, Crypto.Encrypt(jObject.ToString()));
+				File.WriteAllText(path, Crypto.Encrypt(jObject.ToString()));
 				jObject = null;
-				AVLog.Log(LogSource.DeviceInfoCollector, "WriteToFile Success - path : " + text + " resourceModified : True", true);
+				AVLog.Log(LogSource.DeviceInfoCollector, "WriteToFile Success - path : " + path + " resourceModified : True", true);
 			}
 			catch (Exception ex)
 			{

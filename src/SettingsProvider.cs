@@ -66,20 +66,20 @@ namespace SelbeRia
 
 		public string GetDeviceGuid()
 		{
-			string text = "";
+			string deviceGuid = "";
 			try
 			{
 				// The value from settings wins; Info.dat is read only when it is empty or absent.
-				text = sett["guiId"]?.ToString();
-				if (string.IsNullOrEmpty(text))
+				deviceGuid = sett["guiId"]?.ToString();
+				if (string.IsNullOrEmpty(deviceGuid))
 				{
 					string path = Path.Combine(AgentPaths.GetRootPath(), "Info.dat");
 					if (File.Exists(path))
 					{
-						text = Crypto.Decrypt(File.ReadAllText(path));
+						deviceGuid = Crypto.Decrypt(File.ReadAllText(path));
 					}
 				}
-				AVLog.Log(LogSource.SettingsProvider, "GetDeviceGuid Called - Guid : " + text + " resourceModified : False", false);
+				AVLog.Log(LogSource.SettingsProvider, "GetDeviceGuid Called - Guid : " + deviceGuid + " resourceModified : False", false);
 			}
 			catch (Exception ex)
 			{
@@ -87,7 +87,7 @@ namespace SelbeRia
 				AVLog.Log(LogSource.SettingsProvider, ex.Message ?? "", false);
 				AVLog.Log(LogSource.SettingsProvider, ex.StackTrace ?? "", false);
 			}
-			return text;
+			return deviceGuid;
 		}
 
 		/// <summary>
