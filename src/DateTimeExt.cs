@@ -19,8 +19,7 @@ namespace SelbeRia
         /// </summary>
         public static long ToUnixUTCTime(this DateTime d)
         {
-            var Time = (long)d.ToUniversalTime().Subtract(_Epoch).TotalMilliseconds;
-            return Time;
+            return (long)d.ToUniversalTime().Subtract(_Epoch).TotalMilliseconds;
         }
         /// <summary>
         /// 將時間轉為 Local Time 的  Unix Time
@@ -37,18 +36,16 @@ namespace SelbeRia
         /// </summary>
         public static DateTime FromUnixUTCToLocal(this long value)
         {
-            var ori = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             // No offset is added here because AddMilliseconds on a UTC DateTime stays in UTC and
             // ToLocalTime does the conversion once.
-            return ori.AddMilliseconds(value).ToLocalTime();
+            return _Epoch.AddMilliseconds(value).ToLocalTime();
         }
         /// <summary>
         /// 將來源為  Unix Time GMT 的  Long 轉為 DateTime GMT
         /// </summary>
         public static DateTime FromUnixUTCToUTC(this long value)
         {
-            var ori = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            return ori.AddMilliseconds(value);
+            return _Epoch.AddMilliseconds(value);
         }
         /// <returns>
         /// 例如  2015-12-02T08:34:05.466Z
@@ -159,21 +156,21 @@ namespace SelbeRia
                     {
                         // Times are shifted so that the start hour lands at zero, which lets
                         // periods crossing midnight compare as one range.
-                        var fromat = 0;
+                        var shift = 0;
                         if (sh != 0)
                         {
-                            // Example: for "22:30-02:15" fromat is 2, the end becomes
+                            // Example: for "22:30-02:15" shift is 2, the end becomes
                             // (2+2)%24*60+15 = 255 and 23:00 becomes 60, giving 30 <= 60 < 255, a
                             // match.
-                            fromat = 24 - sh;
+                            shift = 24 - sh;
                         }
                         // After the shift the start is sm minutes past zero, since the start hour
                         // has moved to zero.
                         var inttime = sm;
 
                         // Hour values are not range-checked; an hour above 23 is reduced by % 24.
-                        var to = ((eh + fromat) % 24) * 60 + em;
-                        var nowt = ((now.Hour + fromat) % 24) * 60 + now.Minute;
+                        var to = ((eh + shift) % 24) * 60 + em;
+                        var nowt = ((now.Hour + shift) % 24) * 60 + now.Minute;
                         // The start is inclusive and the end exclusive, so "08:00-09:00" matches
                         // 08:00 but not 09:00.
                         result = inttime <= nowt && nowt < to;

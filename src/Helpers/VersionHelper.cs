@@ -14,12 +14,9 @@ namespace SelbeRia.Helpers
         /// <param name="vExpected">the minimum expected version string</param>
         public static bool IsOK(string vOriginal, string vExpected)
         {
-            string version = vOriginal;
-            string build = vExpected;
-
             // The first argument passes when it is equal to or newer than the second; for example,
             // "10.2" against "10.1.5" gives 1, so the check returns true.
-            return version != null && CompareVersions(version, build) >= 0;
+            return vOriginal != null && CompareVersions(vOriginal, vExpected) >= 0;
         }
 
         /// <summary>
