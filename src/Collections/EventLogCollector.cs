@@ -23,7 +23,7 @@ namespace SelbeRia.Collections
         /// <summary>
         /// 데이터 수집 스레드
         /// </summary>
-        private Thread Thrad;
+        private Thread _thread;
 
         private static EventLogCollector instance;
 
@@ -55,11 +55,11 @@ namespace SelbeRia.Collections
         public void Collect()
         {
             // Each call starts a new thread; nothing here stops or joins an earlier one.
-            this.Thrad = new Thread(new ThreadStart(ThreadCollection));
-            this.Thrad.Name = ThreadName.EVENTLOGCOLLECTOR;
+            this._thread = new Thread(new ThreadStart(ThreadCollection));
+            this._thread.Name = ThreadName.EVENTLOGCOLLECTOR;
             // A background thread does not keep the agent process alive on shutdown.
-            this.Thrad.IsBackground = true;
-            this.Thrad.Start();
+            this._thread.IsBackground = true;
+            this._thread.Start();
         }
 
         /// <summary>
@@ -326,7 +326,7 @@ namespace SelbeRia.Collections
                     }
                 }
 
-                JObject sendResult2 = new JObject
+                JObject sendResult = new JObject
                 {
                     { Json.ApiName, Json.EVENT_RESULT_API },
                     { Json.ResultData, jArray },
@@ -344,7 +344,7 @@ namespace SelbeRia.Collections
                             Directory.Delete(Path.Combine(AgentPaths.GetTempPath(), "SuccessCollectItems"), true);
                         }
                         Directory.CreateDirectory(Path.Combine(AgentPaths.GetTempPath(), "SuccessCollectItems"));
-                        string jsonResult = JsonConvert.SerializeObject(sendResult2, Newtonsoft.Json.Formatting.None, new JsonSerializerSettings{ReferenceLoopHandling = ReferenceLoopHandling.Ignore});
+                        string jsonResult = JsonConvert.SerializeObject(sendResult, Newtonsoft.Json.Formatting.None, new JsonSerializerSettings{ReferenceLoopHandling = ReferenceLoopHandling.Ignore});
                         File.WriteAllText(Path.Combine(AgentPaths.GetTempPath(), "SuccessCollectItems", policyId + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".json"), jsonResult);
                     }
                     catch (Exception exx)
@@ -356,7 +356,7 @@ namespace SelbeRia.Collections
                 }
 
                 APIClient eventResultClient = new APIClient(SettingsProvider.GetInstance().GetSetting(Json.WebApiUrl));
-                ApiResult resultItems = eventResultClient.Call(sendResult2);
+                ApiResult resultItems = eventResultClient.Call(sendResult);
                 // On failure the server's Result text is logged, falling back to the raw response
                 // when Result is null.
                 if (!resultItems.Success)
@@ -372,7 +372,7 @@ namespace SelbeRia.Collections
                 }
 
                 resultItems = null;
-                sendResult2 = null;
+                sendResult = null;
                 jArray.Clear();
                 jArray = null;
 

@@ -328,10 +328,10 @@ namespace SelbeRia.Collections
                             string[] dates = lastcollection.Split('-');
                             if (dates.Length == 2)
                             {
-                                DateTime isother = DateTime.ParseExact(dates[0], "yyyyMM", CultureInfo.InvariantCulture);
-                                DateTime istodate = DateTime.ParseExact(dates[1], "yyyyMMdd", CultureInfo.InvariantCulture);
+                                DateTime fromDate = DateTime.ParseExact(dates[0], "yyyyMM", CultureInfo.InvariantCulture);
+                                DateTime toDate = DateTime.ParseExact(dates[1], "yyyyMMdd", CultureInfo.InvariantCulture);
 
-                                reached = DateTime.Now >= isother && DateTime.Now <= istodate;
+                                reached = DateTime.Now >= fromDate && DateTime.Now <= toDate;
                             }
                             else
                             {

@@ -94,19 +94,18 @@ namespace SelbeRia.Collections
                                 JObject collectionInfo = JsonHelper.GetObject(componentObj, "ComponentInfo");
                                 string collectionInterval = collectionInfo == null ? null : JsonHelper.GetString(collectionInfo, "CollectionInterval");
                                 Scheduler.Instance.SetCollectionInterval(Scheduler.CollectionType.Thor, collectionInterval);
-                                string collectionIntervalStr = JsonHelper.GetString(componentObj, "Identifier");
-                                AVLog.Log(LogSource.ThorAnalysisCollector, "Called Component Update For " + collectionIntervalStr + ".", true);
+                                AVLog.Log(LogSource.ThorAnalysisCollector, "Called Component Update For " + identifier + ".", true);
                                 JObject componentUpdateObject = JsonHelper.GetObject(componentObj, "ComponentInfo");
 
                                 if (componentUpdateObject == null)
                                 {
-                                    AVLog.Log(LogSource.ThorAnalysisCollector, "Component Update of " + collectionIntervalStr + " is empty.", false);
+                                    AVLog.Log(LogSource.ThorAnalysisCollector, "Component Update of " + identifier + " is empty.", false);
                                     continue;
                                 }
 
-                                if (!this.HasExpired(collectionIntervalStr, componentUpdateObject["ValidTimeframe"]?.ToString(), componentUpdateObject["ValidTimeWindow"]?.ToString()))
+                                if (!this.HasExpired(identifier, componentUpdateObject["ValidTimeframe"]?.ToString(), componentUpdateObject["ValidTimeWindow"]?.ToString()))
                                 {
-                                    AVLog.Log(LogSource.ThorAnalysisCollector, "Folder of " + collectionIntervalStr + " is not expired yet.", false);
+                                    AVLog.Log(LogSource.ThorAnalysisCollector, "Folder of " + identifier + " is not expired yet.", false);
                                     continue;
                                 }
                                 else
@@ -131,7 +130,7 @@ namespace SelbeRia.Collections
 
                                     if (componentData == null || JsonHelper.GetString(componentData, "ComponentUpdateData") == null || JsonHelper.GetString(componentData, "ComponentVersion") == null)
                                     {
-                                        AVLog.Log(LogSource.ThorAnalysisCollector, "Component data is empty for " + collectionIntervalStr + ".", false);
+                                        AVLog.Log(LogSource.ThorAnalysisCollector, "Component data is empty for " + identifier + ".", false);
                                         continue;
                                     }
 
@@ -346,7 +345,7 @@ namespace SelbeRia.Collections
                                     thorInputObject = null;
                                     componentObj = null;
 
-                                    this.SaveCollectionDate(collectionIntervalStr);
+                                    this.SaveCollectionDate(identifier);
                                 }
                             }
                         }
