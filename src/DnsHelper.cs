@@ -54,24 +54,24 @@ namespace SelbeRia
                     {
                         jo["network"] = new JObject();
                     }
-                    JObject up = (JObject)jo["network"];
-                    if (up != null)
+                    JObject network = (JObject)jo["network"];
+                    if (network != null)
                     {
-                        JArray ydns = (JArray)up[ethid];
+                        JArray dnsServers = (JArray)network[ethid];
                         // An adapter already in the file keeps its first saved list, so later
                         // calls never replace it with servers set by SetDNS.
-                        if (ydns == null)
+                        if (dnsServers == null)
                         {
-                            ydns = new JArray();
+                            dnsServers = new JArray();
                             foreach (IPAddress dnsAddr in networkInterface.GetIPProperties().DnsAddresses.Where(x =>
                                      x != IPAddress.Any && x.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(x)))
                             {
-                                ydns.Add(dnsAddr.ToString());
+                                dnsServers.Add(dnsAddr.ToString());
                             }
                         }
 
                         ((JObject)jo["network"]).Remove(ethid);
-                        ((JObject)jo["network"]).Add(ethid, ydns);
+                        ((JObject)jo["network"]).Add(ethid, dnsServers);
                     }
                 }
 
@@ -128,10 +128,10 @@ namespace SelbeRia
                         {
                             // The WMI return value 0 or 1 is the only signal of success; any other
                             // value skips the follow-up calls and the log.
-                            uint IsSetDNS = SetDnsOrder(networkInterface.Id, dnsValues);
+                            uint returnValue = SetDnsOrder(networkInterface.Id, dnsValues);
                             // returns 0 = DNS order changed
                             // returns 1 = Reboot is required to change DNS order
-                            if (IsSetDNS == 0 || IsSetDNS == 1)
+                            if (returnValue == 0 || returnValue == 1)
                             {
                                 mo.InvokeMethod("SetDynamicDNSRegistration", null);
                                 // Each follow-up WMI call is followed by a pause; RestoreDNS uses
@@ -217,23 +217,23 @@ namespace SelbeRia
                         {
                             continue;
                         }
-                        JArray ydns = (JArray)jo["network"][ethid];
-                        if (ydns == null)
+                        JArray backupDns = (JArray)jo["network"][ethid];
+                        if (backupDns == null)
                         {
                             continue;
                         }
                         // Entries that are not JSON strings are dropped; an adapter saved with an
                         // empty list is restored to an empty list.
-                        List<string> ls = new List<string>();
-                        foreach (var dns in ydns)
+                        List<string> dnsServers = new List<string>();
+                        foreach (var dns in backupDns)
                         {
                             if (dns.Type == JTokenType.String)
                             {
-                                ls.Add(dns.ToString());
+                                dnsServers.Add(dns.ToString());
                             }
                         }
 
-                        if (DnsChanged(networkInterface, ls.ToArray()))
+                        if (DnsChanged(networkInterface, dnsServers.ToArray()))
                         {
                             ManagementObjectSearcher mos = new ManagementObjectSearcher(
                                 "SELECT * FROM Win32_NetworkAdapterConfiguration WHERE SettingID='" +
@@ -241,10 +241,10 @@ namespace SelbeRia
 
                             foreach (ManagementObject mo in mos.Get())
                             {
-                                uint IsSetDNS = SetDnsOrder(networkInterface.Id, ls.ToArray());
+                                uint returnValue = SetDnsOrder(networkInterface.Id, dnsServers.ToArray());
                                 // returns 0 = DNS order changed
                                 // returns 1 = Reboot is required to change DNS order
-                                if (IsSetDNS == 0 || IsSetDNS == 1)
+                                if (returnValue == 0 || returnValue == 1)
                                 {
                                     mo.InvokeMethod("SetDynamicDNSRegistration", null);
                                     Thread.Sleep(100);
@@ -254,7 +254,7 @@ namespace SelbeRia
                                     }
                                     Thread.Sleep(100);
                                     Logger.Log2("Restore DNS:" + networkInterface.Id + "=" +
-                                                           String.Join(",", ls), false);
+                                                           String.Join(",", dnsServers), false);
                                 }
                             }
                         }
